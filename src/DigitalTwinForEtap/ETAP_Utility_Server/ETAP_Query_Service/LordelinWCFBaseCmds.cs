@@ -76,6 +76,9 @@ namespace DraleVia {
                     case "GetILSSources":
                         response = GetILSSources(request["offset"].AsInt32);
                         break;
+                    case "GetILSTriggers":
+                        response = GetILSTriggers(request["offset"].AsInt32);
+                        break;
                     case "GetComponentInfo":
                         response = GetComponentInfo(request["params"].AsBsonDocument);
                         break;
