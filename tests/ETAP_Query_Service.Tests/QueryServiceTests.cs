@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.ServiceModel;
 using DraleVia;
 using ETAPInterface;
@@ -70,6 +73,24 @@ namespace ETAP_Query_Service.Tests {
             Assert.Equal("SampleDistribution", service.Client.GetProjectName());
             Assert.StartsWith("Sample distribution project", service.Client.GetProjectInfo());
             Assert.Equal(BsonDocument.Parse("{Project: 'SampleDistribution', Revision: 'Base'}"), BsonDocument.Parse(service.Client.PDEGetProjectRevisionName()));
+        }
+
+        [Fact]
+        public void StartServiceListensOnLocalhostOnlyAndAnswersFalseWhenTheHostCannotBeMade() {
+            var port = EtapWCFConfigXml.ReadConfig("etaps", null).Server.Port;
+            var external = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                                           .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+            if (external != null) {
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(external, port));
+            }
+
+            var config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><system.serviceModel><services><service name='DraleVia.LordelinWCFBaseCmds' behaviorConfiguration='Missing'/>" +
+                                      "</services></system.serviceModel></configuration>");
+            var domain = AppDomain.CreateDomain("BadConfig", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("started", new LordelinWCFHelper(new EtapServicesStandIn("{Components: [], StudyCases: []}")).StartService()));
+            Assert.False((bool) domain.GetData("started"));
+            AppDomain.Unload(domain);
         }
 
         [Fact]

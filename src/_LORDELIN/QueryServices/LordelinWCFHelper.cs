@@ -54,7 +54,10 @@ namespace DraleVia
                     if (config.Server.ReceiveTimeoutMs > 0) { binding.ReceiveTimeout = TimeSpan.FromMilliseconds(config.Server.ReceiveTimeoutMs); }
                     if (config.Server.BufferSizeInBytes > 0) { binding.MaxReceivedMessageSize = config.Server.BufferSizeInBytes; }
 
-                    serviceHost.AddServiceEndpoint(typeof(iETAPWCF), binding, uri);
+                    // Listening on localhost only (set on the transport, where Mono reads it)
+                    CustomBinding custom = new CustomBinding(binding);
+                    custom.Elements.Find<HttpTransportBindingElement>().HostNameComparisonMode = HostNameComparisonMode.Exact;
+                    serviceHost.AddServiceEndpoint(typeof(iETAPWCF), custom, uri);
                 }
                 else
                 {
@@ -70,7 +73,7 @@ namespace DraleVia
 
         public bool StartService()
         {
-            if (wcfEnabled &&
+            if (wcfEnabled && serviceHost != null &&
                 serviceHost.State != CommunicationState.Opened && serviceHost.State != CommunicationState.Opening && serviceHost.State != CommunicationState.Faulted)
             {
                 try
