@@ -91,6 +91,7 @@ namespace ETAP_Query_Service.Tests {
             domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("started", new LordelinWCFHelper(new EtapServicesStandIn("{Components: [], StudyCases: []}")).StartService()));
             Assert.False((bool) domain.GetData("started"));
             AppDomain.Unload(domain);
+            File.Delete(config);
         }
 
         [Fact]
