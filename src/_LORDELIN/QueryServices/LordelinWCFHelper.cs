@@ -7,7 +7,7 @@ using System.ServiceModel.Channels;
 namespace DraleVia
 {
     /// <summary>
-    /// Helper class for initializing and starting/stopping the WCF service for LORDELIN Queryr Services
+    /// Helper class for initializing and starting/stopping the WCF service for LORDELIN Query Services
     /// </summary>
     public class LordelinWCFHelper
     {
@@ -23,7 +23,7 @@ namespace DraleVia
             {
                 // Reading config file
                 WCFConfig config = EtapWCFConfigXml.ReadConfig("etaps", null);
-                wcfEnabled = config.Server != null && config.Server.Enable ? true : false;
+                wcfEnabled = config.Server != null && config.Server.Enable;
 
                 if (wcfEnabled)
                 {
