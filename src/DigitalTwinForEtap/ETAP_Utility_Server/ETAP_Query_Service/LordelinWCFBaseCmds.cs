@@ -725,7 +725,7 @@ namespace DraleVia {
 
             var count = 0;
             foreach (var r in results) {
-                count += System.Text.ASCIIEncoding.Unicode.GetByteCount(r.ToJson());
+                count += System.Text.Encoding.Unicode.GetByteCount(r.ToJson());
                 if (count >= 4096) {
                     return false;
                 }
@@ -746,7 +746,7 @@ namespace DraleVia {
 
             var count = 0;
             foreach (var r in results) {
-                count += System.Text.ASCIIEncoding.Unicode.GetByteCount(r);
+                count += System.Text.Encoding.Unicode.GetByteCount(r);
                 if (count >= 4096) {
                     return false;
                 }
