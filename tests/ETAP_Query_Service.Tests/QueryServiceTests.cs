@@ -18,6 +18,7 @@ namespace ETAP_Query_Service.Tests {
     /// </summary>
     public sealed class ServiceFixture : IDisposable {
         public readonly EtapServicesStandIn Etap = new EtapServicesStandIn(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleProject.json")));
+        public readonly int Port = EtapWCFConfigXml.ReadConfig("etaps", null).Server.Port;
         public readonly iETAPWCF Client;
         private readonly LordelinWCFHelper helper;
         private readonly ChannelFactory<iETAPWCF> factory;
@@ -25,8 +26,7 @@ namespace ETAP_Query_Service.Tests {
         public ServiceFixture() {
             helper = new LordelinWCFHelper(Etap);
             Assert.True(helper.StartService());
-            var port = EtapWCFConfigXml.ReadConfig("etaps", null).Server.Port;
-            factory = new ChannelFactory<iETAPWCF>(new WSHttpBinding(SecurityMode.None), $"http://localhost:{port}/EtapQueryServices/iEtapWCF");
+            factory = new ChannelFactory<iETAPWCF>(new WSHttpBinding(SecurityMode.None), $"http://localhost:{Port}/EtapQueryServices/iEtapWCF");
             Client = factory.CreateChannel();
         }
 
@@ -77,11 +77,10 @@ namespace ETAP_Query_Service.Tests {
 
         [Fact]
         public void StartServiceListensOnLocalhostOnlyAndAnswersFalseWhenTheHostCannotBeMade() {
-            var port = EtapWCFConfigXml.ReadConfig("etaps", null).Server.Port;
             var external = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
                                            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
             if (external != null) {
-                Assert.Throws<SocketException>(() => new TcpClient().Connect(external, port));
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(external, service.Port));
             }
 
             var config = Path.GetTempFileName();
